@@ -91,7 +91,7 @@ namespace Setup
                      installState == INSTALLSTATE.INSTALLSTATE_LOCAL )
                 {
                     int length = 32;
-                    StringBuilder versionString = new StringBuilder( 32 );
+                    StringBuilder versionString = new StringBuilder( length );
                     int error = MsiGetProductInfoEx(
                         productCode,
                         null,
