@@ -40,7 +40,7 @@ namespace Setup
             if ( args.Length > 0 )
             {
                 // If there are command-line arguments, just pass them 
-                // tomsiexec.exe.
+                // to msiexec.exe.
 
                 StringBuilder argumentBuilder = new StringBuilder();
 
